@@ -349,7 +349,7 @@ public sealed class Backend
                     PushMods();
                     PushIni();
                     PushSaves();
-                    Toast("'" + pack.Name + "' instalado com sucesso.");
+                    Toast("'" + pack.DisplayName + "' instalado com sucesso.");
                     break;
                 }
             case "mods.install.pickFolder":
@@ -363,7 +363,7 @@ public sealed class Backend
                     PushMods();
                     PushIni();
                     PushSaves();
-                    Toast("'" + pack.Name + "' instalado com sucesso.");
+                    Toast("'" + pack.DisplayName + "' instalado com sucesso.");
                     break;
                 }
             case "mods.unburger.download":
@@ -1006,7 +1006,7 @@ public sealed class Backend
             PushMods();
             PushIni();
             PushSaves();
-            Toast("'" + pack.Name + "' instalado com sucesso.");
+            Toast("'" + pack.DisplayName + "' instalado com sucesso.");
         }
     }
 

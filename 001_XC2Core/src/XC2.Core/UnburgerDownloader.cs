@@ -169,11 +169,9 @@ public static class UnburgerDownloader
                     install,
                     archive,
                     spec,
-                    ardPatchPlan: null,
-                    onFileProgress: null,
-                    releaseTag: tagName,
-                    releaseUrl: releaseUrl,
-                    onPhaseProgress: (frac, msg) =>
+                    overrideVersion: tagName,
+                    overrideSourceUrl: releaseUrl,
+                    onProgress: (frac, msg) =>
                     {
                         double mapped = 62 + Math.Clamp(frac, 0, 1) * 36.0;
                         onProgress?.Invoke(new UnburgerProgress(

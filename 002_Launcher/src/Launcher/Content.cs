@@ -73,7 +73,7 @@ public sealed class Content
     };
 
     /// <summary>Resolve a virtual path to its bytes and MIME type, or null if missing.</summary>
-    public (byte[] data, string mime)? Get(string rawPath)
+    public (byte[] Data, string Mime)? Get(string rawPath)
     {
         var path = Uri.UnescapeDataString(rawPath.Split('?', '#')[0]).TrimStart('/');
         try

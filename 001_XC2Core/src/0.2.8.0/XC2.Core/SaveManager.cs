@@ -25,8 +25,8 @@ public sealed class SaveManager
     {
         var bf2 = Path.Combine(activeSaveDir, "bf2savefile.sav");
         var ira = Path.Combine(activeSaveDir, "irasavefile.sav");
-        ParsedSaveInfo? p1 = File.Exists(bf2) ? SaveParser.ParseFile(bf2, codec: true, jpNames: jpNames) : null;
-        ParsedSaveInfo? p2 = File.Exists(ira) ? SaveParser.ParseFile(ira, codec: true, jpNames: jpNames) : null;
+        ParsedSaveInfo? p1 = File.Exists(bf2) ? SaveParser.ParseFile(bf2, portuguese: true, jpNames: jpNames) : null;
+        ParsedSaveInfo? p2 = File.Exists(ira) ? SaveParser.ParseFile(ira, portuguese: true, jpNames: jpNames) : null;
 
         var hashActive = p1?.Sha256 ?? "";
 
@@ -41,7 +41,7 @@ public sealed class SaveManager
                 if (!File.Exists(f) || !seen.Add(Path.GetFullPath(f))) continue;
 
                 var displayName = ReadManifestLabel(d) ?? Path.GetFileName(d);
-                var info = SaveParser.ParseFile(f, codec: true, jpNames: jpNames);
+                var info = SaveParser.ParseFile(f, portuguese: true, jpNames: jpNames);
                 snaps.Add(new SaveSnapshotEntry(
                     "bkp:" + Path.GetFileName(d),
                     displayName, "backup", f, info,
@@ -58,7 +58,7 @@ public sealed class SaveManager
                 if (!File.Exists(f) || !seen.Add(Path.GetFullPath(f))) continue;
 
                 var displayName = ReadManifestLabel(d) ?? Path.GetFileName(d);
-                var info = SaveParser.ParseFile(f, codec: true, jpNames: jpNames);
+                var info = SaveParser.ParseFile(f, portuguese: true, jpNames: jpNames);
                 snaps.Add(new SaveSnapshotEntry(
                     "local:" + Path.GetFileName(d),
                     displayName, "manual", f, info,
@@ -75,7 +75,7 @@ public sealed class SaveManager
             {
                 var f = Path.Combine(dir, "bf2savefile.sav");
                 if (!File.Exists(f)) continue;
-                var info = SaveParser.ParseFile(f, codec: true, jpNames: jpNames);
+                var info = SaveParser.ParseFile(f, portuguese: true, jpNames: jpNames);
                 if (!info.IsValid) continue;
 
                 bool hasIra = File.Exists(Path.Combine(dir, "irasavefile.sav"));
@@ -99,7 +99,7 @@ public sealed class SaveManager
         if (!File.Exists(src))
             throw new FileNotFoundException("Nenhum bf2savefile.sav ativo encontrado para backup.");
 
-        var info = SaveParser.ParseFile(src, codec: true);
+        var info = SaveParser.ParseFile(src, portuguese: true);
         var stamp = DateTime.Now.ToString("yyyyMMdd-HHmmss");
         var tag = SanitizeName(string.IsNullOrWhiteSpace(label) ? info.LandmarkName : label!);
         var dst = Path.Combine(backupsDir, stamp + "_" + tag);
@@ -133,7 +133,7 @@ public sealed class SaveManager
 
         // Verify SHA-256 of the snapshot we just wrote.
         var dstSav = Path.Combine(dst, "bf2savefile.sav");
-        var verify = SaveParser.ParseFile(dstSav, codec: true);
+        var verify = SaveParser.ParseFile(dstSav, portuguese: true);
         if (verify.Sha256 != info.Sha256)
             throw new IOException("Falha na verificação SHA-256 do backup criado.");
 
@@ -157,7 +157,7 @@ public sealed class SaveManager
         if (!File.Exists(sourceSavPath))
             throw new FileNotFoundException("Arquivo de save não encontrado.", sourceSavPath);
 
-        var info = SaveParser.ParseFile(sourceSavPath, codec: true);
+        var info = SaveParser.ParseFile(sourceSavPath, portuguese: true);
         if (!info.IsValid)
             throw new InvalidDataException("O arquivo selecionado não é um save válido de Xenoblade Chronicles 2 (magic/tamanho incompatível).");
 
@@ -172,7 +172,7 @@ public sealed class SaveManager
         Directory.CreateDirectory(activeSaveDir);
         CopyAtomic(sourceSavPath, active);
 
-        var post = SaveParser.ParseFile(active, codec: true);
+        var post = SaveParser.ParseFile(active, portuguese: true);
         if (!post.Sha256.Equals(info.Sha256, StringComparison.OrdinalIgnoreCase))
             throw new IOException("Erro de integridade SHA-256 após gravar o save ativo.");
 
