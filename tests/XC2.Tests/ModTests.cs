@@ -1,0 +1,40 @@
+using XC2.Core;
+
+namespace XC2.Tests;
+
+public class ModTests
+{
+    [Fact]
+    public void AZipPackInstallsAndActivatesWithItsLanguage()
+    {
+        var install = Crafted.Install(new ArchiveFile("/bdat/a.bdat", [1]));
+        var zip = Crafted.Zip(Path.Combine(TestEnvironment.NewDir("zip"), "pt-br.zip"),
+            ("romfs/bf2.arh", [1, 2]), ("romfs/bf2.ard.append", [3, 4, 5]));
+        var mods = new ModManager(install);
+
+        var pack = mods.InstallDroppedPack(zip);
+        mods.SetActiveResourcePack(pack.Id);
+
+        Assert.Equal("pt-br", pack.Id);
+        Assert.Equal(new byte[] { 3, 4, 5 }, File.ReadAllBytes(Path.Combine(install.LocalizationDir, "pt-br", "romfs", "bf2.ard.append")));
+        var ini = IniSettings.Load(install.IniPath);
+        Assert.Equal(("pt-br", "17"), (ini.Get("Display", "resource_pack"), ini.Get("Display", "language")));
+        Assert.True(mods.Inspect().Packs.Single().IsActive);
+
+        mods.SetActiveResourcePack("");
+        ini = IniSettings.Load(install.IniPath);
+        Assert.Equal(("", "1"), (ini.Get("Display", "resource_pack"), ini.Get("Display", "language")));
+    }
+
+    [Fact]
+    public void AZipSlipEntryIsRefused()
+    {
+        var install = Crafted.Install(new ArchiveFile("/bdat/a.bdat", [1]));
+        var zip = Crafted.Zip(Path.Combine(TestEnvironment.NewDir("zip"), "evil.zip"),
+            ("romfs/bf2.arh", [1]), ("romfs/../../escape.txt", [2]));
+
+        Assert.Throws<InvalidDataException>(() => new ModManager(install).InstallDroppedPack(zip));
+        Assert.False(File.Exists(Path.Combine(install.LocalizationDir, "escape.txt")));
+        Assert.False(Directory.Exists(Path.Combine(install.LocalizationDir, "evil")));
+    }
+}
