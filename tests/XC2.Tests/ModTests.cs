@@ -21,6 +21,12 @@ public class ModTests
         Assert.Equal(("pt-br", "17"), (ini.Get("Display", "resource_pack"), ini.Get("Display", "language")));
         Assert.True(mods.Inspect().Packs.Single().IsActive);
 
+        var custom = mods.InstallDroppedPack(Crafted.Zip(Path.Combine(TestEnvironment.NewDir("zip"), "custom.zip"),
+            ("manifest.json", "{\"display_name\":\"Tradução X\",\"language\":5}"u8.ToArray()), ("romfs/bf2.arh", [1])));
+        mods.SetActiveResourcePack(custom.Id);
+        Assert.Equal(("Tradução X", 5), (custom.DisplayName, custom.LanguageId));
+        Assert.Equal("5", IniSettings.Load(install.IniPath).Get("Display", "language"));
+
         mods.SetActiveResourcePack("");
         ini = IniSettings.Load(install.IniPath);
         Assert.Equal(("", "1"), (ini.Get("Display", "resource_pack"), ini.Get("Display", "language")));

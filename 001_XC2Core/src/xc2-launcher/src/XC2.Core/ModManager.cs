@@ -155,6 +155,7 @@ public sealed class ModManager
                 if (Directory.Exists(destDir)) Directory.Delete(destDir, true);
                 Directory.CreateDirectory(romfsDest);
                 CopyDirectorySafe(srcRomfs, romfsDest);
+                CopyPackManifest(srcRomfs, destDir);
             }
             finally
             {
@@ -191,6 +192,7 @@ public sealed class ModManager
             if (Directory.Exists(destDir)) Directory.Delete(destDir, true);
             Directory.CreateDirectory(romfsDest);
             CopyDirectorySafe(srcRomfs, romfsDest);
+            CopyPackManifest(srcRomfs, destDir);
 
             var packManifest = ReadPackManifest(destDir);
             var (files, bytes) = MeasureDir(destDir);
@@ -257,6 +259,14 @@ public sealed class ModManager
             return new(name, version, lang, jp, src, pc);
         }
         catch { return new(null, null, null, false, null, false); }
+    }
+
+    // A pack's manifest.json sits beside its romfs/ folder; ReadPackManifest reads it from the pack folder.
+    private static void CopyPackManifest(string srcRomfs, string destDir)
+    {
+        var manifest = Path.Combine(Path.GetDirectoryName(srcRomfs)!, "manifest.json");
+        if (Path.GetFileName(srcRomfs).Equals("romfs", StringComparison.OrdinalIgnoreCase) && File.Exists(manifest))
+            File.Copy(manifest, Path.Combine(destDir, "manifest.json"), true);
     }
 
     private static string FindRomfsRoot(string dir)
