@@ -15,7 +15,8 @@ public class AudioTests
         var se = Directory.CreateDirectory(Path.Combine(romfs, "sound", "se")).FullName;
         // A long vendor string makes the comment packet span several lacing segments.
         var ogg = Ogg(48000, 48000L * 95, new string('v', 300), "TITLE=Argentum", "ALBUM=Trade Guild", "LOOPSTART=96000", "LOOPLENGTH=4320000");
-        File.WriteAllBytes(Path.Combine(bgm, "m01.ogg"), ogg);
+        // A file name that is not a clean id is listed and served under its sanitized id.
+        File.WriteAllBytes(Path.Combine(bgm, "M-01.ogg"), ogg);
         File.WriteAllBytes(Path.Combine(bgm, "m00.ogg"), Ogg(44100, 44100L * 10, "enc"));
         File.WriteAllBytes(Path.Combine(bgm, "m02.ogg"), "not an ogg file"u8.ToArray());
         var wav = "RIFF\0\0\0\0WAVEfmt "u8.ToArray();
@@ -26,14 +27,14 @@ public class AudioTests
 
         Assert.Equal(["m00", "m01", "m02"], tracks.Select(t => t.Id));
         Assert.Equal(new BgmTrackInfo("m00", "m00.ogg", "m00", "", 10, 0, 10, true), tracks[0]);
-        Assert.Equal(new BgmTrackInfo("m01", "m01.ogg", "Argentum", "Trade Guild", 95, 2, 92, true), tracks[1]);
+        Assert.Equal(new BgmTrackInfo("m01", "M-01.ogg", "Argentum", "Trade Guild", 95, 2, 92, true), tracks[1]);
         Assert.False(tracks[2].Available);
 
         var content = new Content { BgmProvider = id => audio.GetBgmOgg(id), SfxProvider = id => audio.GetSfxWav(id) };
         var served = content.Get("/media/bgm/m01.ogg")!.Value;
         Assert.Equal("audio/ogg", served.Mime);
         Assert.Equal(ogg, served.Data);
-        File.Delete(Path.Combine(bgm, "m01.ogg"));
+        File.Delete(Path.Combine(bgm, "M-01.ogg"));
         Assert.Equal(ogg, content.Get("/media/bgm/m01.ogg")!.Value.Data);
         var sfx = content.Get("/media/sfx/click.wav")!.Value;
         Assert.Equal("audio/wav", sfx.Mime);

@@ -114,6 +114,16 @@ public class UpdaterTests
 
         LauncherUpdater.CleanupPreviousBinary(processPath);
         Assert.False(File.Exists(processPath + ".old"));
+
+        // A release whose hints are all known leaves the hints file untouched, so no new hints are reported.
+        var hints = Path.Combine(installDir, "xenoblade2.hints");
+        var hourAgo = DateTime.UtcNow.AddHours(-1);
+        File.SetLastWriteTimeUtc(Path.Combine(installDir, "xenoblade2_code.dll"), hourAgo);
+        File.SetLastWriteTimeUtc(hints, hourAgo);
+        zip = BuildZip(("xenoblade2.hints", "h4\nh1\n"));
+        Assert.Equal(0, (await Apply(null)).AddedHintsCount);
+        Assert.Equal(hourAgo, File.GetLastWriteTimeUtc(hints));
+        Assert.False(GameInstall.Inspect(installDir, root).HintsNewerThanAot);
     }
 
     [Fact]

@@ -216,7 +216,7 @@ public static class LauncherUpdater
                     lines.AddRange(added);
                     hintsAdded = added.Count;
                     hintsTotal = lines.Count(l => !string.IsNullOrWhiteSpace(l));
-                    tx.WriteHints(hintsPath, lines);
+                    if (added.Count > 0) tx.WriteHints(hintsPath, lines);
                 }
                 else
                 {

@@ -56,8 +56,9 @@ public sealed class GameAudio
 
         var path = Path.Combine(audioCacheDir, $"{kind}_{safe}{ext}");
         if (File.Exists(path)) return (File.ReadAllBytes(path), mime);
-        var src = Path.Combine(srcDir, safe + ext);
-        if (!File.Exists(src)) return null;
+        var src = Directory.Exists(srcDir) ? Directory.EnumerateFiles(srcDir, "*" + ext)
+            .FirstOrDefault(f => SanitizeKey(Path.GetFileNameWithoutExtension(f)) == safe) : null;
+        if (src == null) return null;
 
         lock (keyLocks.GetOrAdd(kind + ":" + safe, _ => new object()))
         {
