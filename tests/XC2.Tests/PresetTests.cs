@@ -31,6 +31,8 @@ public class PresetTests
 
         GameRunner.SyncPresetToIni(withDlss, config, Hw(rtx: true));
         Assert.Equal("dlss_quality", IniSettings.Load(withDlss.IniPath).Get("Graphics", "upscale"));
+        GameRunner.SyncPresetToIni(withDlss, config, null); // hardware not detected yet
+        Assert.Equal("fsr3_quality", IniSettings.Load(withDlss.IniPath).Get("Graphics", "upscale"));
 
         var noDlss = FakeInstall(dlss: false);
         GameRunner.SyncPresetToIni(noDlss, config, Hw(rtx: true));

@@ -115,9 +115,12 @@ public class SetupTests
         "Xenoblade Chronicles 2"u8.CopyTo(nacp);
         "3.0.1"u8.CopyTo(nacp.AsSpan(0x3060));
         var nup = Path.Combine(dir, "xc2.nup");
+        var buildId = new byte[0x20];
+        buildId.AsSpan(0, 20).Fill(0xAB);
         WriteNup(nup,
             (titleId, [("romfs/bf2.arh", [1, 2, 3]), ("romfs/bf2.ard", new byte[5000]),
-                ("exefs/main", "NSO0 main"u8.ToArray()), ("control/control.nacp", nacp)]),
+                ("exefs/main", "NSO0 main"u8.ToArray()), ("control/control.nacp", nacp),
+                ("exefs/subsdk1", Subsdk1StubBuilder.BuildStubBytes(buildId, ["GetNGXResultAsString"]))]),
             (DlcTitleId, [("romfs/dlc/a.bin", [9, 9])]));
 
         var stubs = AppContext.BaseDirectory;
@@ -158,9 +161,16 @@ public class SetupTests
         Assert.Equal($"{DlcTitleId:x16}.romfs", Assert.Single(install.Addons).FileName);
         Assert.StartsWith("SNX AOT", File.ReadAllText(Path.Combine(target, "xenoblade2_code.dll")));
         Assert.False(File.Exists(Path.Combine(target, "snx_aot.exe")));
-        Assert.Equal((true, 4, 1, true), (result.Success, result.BaseFilesExtracted, result.AddonsBuilt, result.AotCompiled));
+        Assert.Equal((true, 5, 1, true), (result.Success, result.BaseFilesExtracted, result.AddonsBuilt, result.AotCompiled));
         Assert.Contains(frames, f => f.StageIndex == 6 && f.LogLine?.StartsWith("snx_aot: wrote") == true);
         Assert.True(frames.Last().IsDone);
+
+        // The subsdk1 stub keeps the build id note and its one export's `adr x0` finds the whole status string.
+        var stub = File.ReadAllBytes(Path.Combine(target, "xenoblade2_data", "exefs", "subsdk1"));
+        Assert.Equal(Enumerable.Repeat((byte)0xAB, 20), stub.AsSpan(0x1100 + 0x70, 20).ToArray());
+        uint adr = BinaryPrimitives.ReadUInt32LittleEndian(stub.AsSpan(0x100 + 0x80, 4));
+        int str = 0x100 + 0x80 + (int)((adr >> 29 & 3) | (adr >> 5 & 0x7FFFF) << 2);
+        Assert.Equal("NVSDK_NGX_HostBridge_Inactive", Encoding.ASCII.GetString(stub, str, Array.IndexOf(stub, (byte)0, str) - str));
     }
 
     [Fact]

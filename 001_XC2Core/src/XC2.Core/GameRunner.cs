@@ -113,7 +113,7 @@ public sealed class GameRunner
         // DLSS presets need the DLSS DLL and an RTX GPU; otherwise they fall back to FSR 3.1.
         if (upscale.StartsWith("dlss", StringComparison.OrdinalIgnoreCase))
         {
-            if (!install.HasDlss || !hw!.IsNvidiaRtx)
+            if (!install.HasDlss || hw?.IsNvidiaRtx != true)
                 return upscale.Replace("dlss", "fsr3", StringComparison.OrdinalIgnoreCase);
         }
         return upscale;

@@ -83,7 +83,7 @@ public static class Subsdk1StubBuilder
         BinaryPrimitives.WriteUInt32LittleEndian(textSeg.AsSpan(0x48, 4), Arm64Ret); // DT_FINI
 
         byte[] initStr = Encoding.ASCII.GetBytes("NVSDK_NGX_HostBridge_Inactive\0");
-        Buffer.BlockCopy(initStr, 0, rodataSeg, 0x80, initStr.Length);
+        Buffer.BlockCopy(initStr, 0, rodataSeg, 0x88, initStr.Length);
 
         // Cada export é um ponto de entrada independente que retorna imediatamente.
         var exportIdx = new Dictionary<string, uint>(exports.Count, StringComparer.Ordinal);
@@ -99,11 +99,11 @@ public static class Subsdk1StubBuilder
             }
             else if (name == "GetNGXResultAsString")
             {
-                const int ReturnOffset = 0x1080;
+                const int ReturnOffset = 0x1088;
                 int delta = ReturnOffset - funcOff;
                 uint immlo = (uint)(delta & 3);
                 uint immhi = (uint)((delta >> 2) & 0x7FFFF);
-                insn = 0x10000000u | (immlo << 29) | (immhi << 5); // adr x0, string em .rodata+0x80
+                insn = 0x10000000u | (immlo << 29) | (immhi << 5); // adr x0, string em .rodata+0x88
             }
             else
             {
