@@ -578,7 +578,7 @@ public sealed class Backend
             // Apply manual Custom FPS selector value
             var targetFps = config.CustomXc2Fps;
             ini.Set("Performance", "fps_limit", targetFps == 0 ? "0" : targetFps.ToString());
-            ini.Set("Debug", "vi_refresh", ((targetFps == 0 ? 240 : targetFps > 60 ? targetFps : 60)).ToString());
+            ini.Set("Debug", "vi_refresh", (targetFps == 0 ? 240 : targetFps > 60 ? targetFps : 60).ToString());
         }
 
         ini.SaveAtomic();
