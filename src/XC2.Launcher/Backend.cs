@@ -927,8 +927,8 @@ public sealed class Backend
             : install.ExePath;
         var startDir = Path.GetDirectoryName(exePath) ?? install.InstallDir;
         // Prefer the visual kit's icon as the shortcut/library icon, fallback to crystal
-        var icon = install.VisualKitDir is { } vk2
-            ? Path.Combine(vk2, "01_atalhos", "xc2_pc_cristal.ico")
+        var icon = install.VisualKitDir is { } vk
+            ? Path.Combine(vk, "01_atalhos", "xc2_pc_cristal.ico")
             : artwork.EnsureCrystalIcon();
         var art = install.VisualKitDir ?? artwork.EnsureSteamArtDir();
         var launchOptions = launchViaLauncher
