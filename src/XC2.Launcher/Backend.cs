@@ -1051,7 +1051,7 @@ public sealed class Backend
         {
             try
             {
-                var request = new SetupRequest(nupPath, resolvedTarget, projectRoot, forceRecompileAot, true, 16106127360L);
+                var request = new SetupRequest(nupPath, resolvedTarget, projectRoot, forceRecompileAot, true, 15L * 1024 * 1024 * 1024);
                 var result = await setupPipeline.RunAsync(request, prog =>
                 {
                     Send(new JsonObject
