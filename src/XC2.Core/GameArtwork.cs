@@ -977,7 +977,7 @@ public sealed partial class GameArtwork
         /// <summary>Read one file by its virtual archive path (e.g. "/menu/image/x.wilay").</summary>
         public byte[]? ReadFile(string virtualPath)
         {
-            var bytes = System.Text.Encoding.ASCII.GetBytes(virtualPath);
+            var bytes = Encoding.ASCII.GetBytes(virtualPath);
             int node = 0, i = 0;
             int value;
             // Walk the trie: a non-negative node value XOR-ed with the next path byte gives the child.
