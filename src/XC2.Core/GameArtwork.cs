@@ -895,12 +895,11 @@ public sealed partial class GameArtwork
         BinaryPrimitives.WriteUInt16LittleEndian(header.AsSpan(2, 2), 1);   // type = icon
         BinaryPrimitives.WriteUInt16LittleEndian(header.AsSpan(4, 2), (ushort)frames.Count);
 
-        var offset = dirSize + frames.Count * entrySize;
         var total = header.Length + frames.Sum(f => f.Png.Length);
         var ico = new byte[total];
         Buffer.BlockCopy(header, 0, ico, 0, header.Length);
 
-        var cursor = offset;
+        var cursor = dirSize + frames.Count * entrySize;
         for (var i = 0; i < frames.Count; i++)
         {
             var (size, png) = frames[i];
