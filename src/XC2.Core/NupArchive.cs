@@ -678,7 +678,7 @@ public sealed class NupArchive : IDisposable
 
         int files = 0;
         long bytes = 0;
-        uint exefsDir = GetPackageRootDir(0);
+        uint rootDir = GetPackageRootDir(0);
 
         void Recurse(uint di, string relPrefix)
         {
@@ -745,7 +745,7 @@ public sealed class NupArchive : IDisposable
             }
         }
 
-        Recurse(exefsDir, "");
+        Recurse(rootDir, "");
         return (files, bytes);
     }
 
