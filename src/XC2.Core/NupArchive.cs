@@ -928,12 +928,12 @@ public sealed class NupArchive : IDisposable
         int pos = 0;
         foreach (RomDirEntry e in dirEntries)
         {
-            uint self = dirMetaOff[e.Parent];
+            uint parent = dirMetaOff[e.Parent];
             uint sib = e.NextSib == uint.MaxValue ? uint.MaxValue : dirMetaOff[e.NextSib];
             uint child = e.FirstChild == uint.MaxValue ? uint.MaxValue : dirMetaOff[e.FirstChild];
             uint file = e.FirstFile == uint.MaxValue ? uint.MaxValue : fileMetaOff[e.FirstFile];
 
-            BinaryPrimitives.WriteUInt32LittleEndian(dirMetaBlob.AsSpan(pos, 4), self);
+            BinaryPrimitives.WriteUInt32LittleEndian(dirMetaBlob.AsSpan(pos, 4), parent);
             BinaryPrimitives.WriteUInt32LittleEndian(dirMetaBlob.AsSpan(pos + 4, 4), sib);
             BinaryPrimitives.WriteUInt32LittleEndian(dirMetaBlob.AsSpan(pos + 8, 4), child);
             BinaryPrimitives.WriteUInt32LittleEndian(dirMetaBlob.AsSpan(pos + 12, 4), file);
