@@ -72,10 +72,10 @@ public static class Subsdk1StubBuilder
             throw new InvalidDataException($"Número de símbolos ({exports.Count}) excede a área reservada de stubs antes de 0x0200.");
         }
 
-        const int SeqLen = 0x1000; // 4096 bytes por segmento NSO0 alinhado a 0x1000
-        byte[] textSeg = new byte[SeqLen];
-        byte[] rodataSeg = new byte[SeqLen * 2];
-        byte[] dataSeg = new byte[SeqLen];
+        const int SegLen = 0x1000; // 4096 bytes por segmento NSO0 alinhado a 0x1000
+        byte[] textSeg = new byte[SegLen];
+        byte[] rodataSeg = new byte[SegLen * 2];
+        byte[] dataSeg = new byte[SegLen];
 
         BinaryPrimitives.WriteUInt32LittleEndian(textSeg.AsSpan(0, 4), 1u);
         BinaryPrimitives.WriteUInt32LittleEndian(textSeg.AsSpan(4, 4), 0x1018u); // offset do MOD0
@@ -86,12 +86,12 @@ public static class Subsdk1StubBuilder
         Buffer.BlockCopy(initStr, 0, rodataSeg, 0x88, initStr.Length);
 
         // Cada export é um ponto de entrada independente que retorna imediatamente.
-        var exportIdx = new Dictionary<string, uint>(exports.Count, StringComparer.Ordinal);
+        var exportOffsets = new Dictionary<string, uint>(exports.Count, StringComparer.Ordinal);
         for (int i = 0; i < exports.Count; i++)
         {
             string name = exports[i];
             int funcOff = 0x80 + i * 8;
-            exportIdx[name] = (uint)funcOff;
+            exportOffsets[name] = (uint)funcOff;
             uint insn;
             if (name == "_Z23dlssdetailUseMiddleWarev")
             {
@@ -160,7 +160,7 @@ public static class Subsdk1StubBuilder
             dynsym[off + 4] = (byte)0x12; // STB_GLOBAL | STT_FUNC
             dynsym[off + 5] = 0;          // STV_DEFAULT
             BinaryPrimitives.WriteUInt16LittleEndian(dynsym.AsSpan(off + 6, 2), 1); // st_shndx
-            BinaryPrimitives.WriteUInt64LittleEndian(dynsym.AsSpan(off + 8, 8), exportIdx[name]);
+            BinaryPrimitives.WriteUInt64LittleEndian(dynsym.AsSpan(off + 8, 8), exportOffsets[name]);
             BinaryPrimitives.WriteUInt64LittleEndian(dynsym.AsSpan(off + 16, 8), 8); // size
         }
         uint dynsymCount = (uint)(1 + bucketOrdered.Count);
@@ -420,10 +420,10 @@ public static class Subsdk1StubBuilder
 
         // DT_HASH: nchain = número de símbolos; sem ele, estima pelo espaço entre .dynsym e .dynstr.
         ulong count = 0;
-        if (dynMap.TryGetValue(4, out ulong gnuHashVaddr) &&
-            gnuHashVaddr + 8 <= (ulong)image.Length)
+        if (dynMap.TryGetValue(4, out ulong hashVaddr) &&
+            hashVaddr + 8 <= (ulong)image.Length)
         {
-            count = BinaryPrimitives.ReadUInt32LittleEndian(image.AsSpan((int)gnuHashVaddr + 4, 4));
+            count = BinaryPrimitives.ReadUInt32LittleEndian(image.AsSpan((int)hashVaddr + 4, 4));
         }
         else if (strtab > symtab)
         {
