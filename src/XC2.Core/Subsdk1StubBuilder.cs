@@ -157,7 +157,7 @@ public static class Subsdk1StubBuilder
             string name = bucketOrdered[i];
             int off = (i + 1) * SymSize;
             BinaryPrimitives.WriteUInt32LittleEndian(dynsym.AsSpan(off, 4), nameOffInDynstr[name]);
-            dynsym[off + 4] = (byte)0x12; // STB_GLOBAL | STT_FUNC
+            dynsym[off + 4] = 0x12; // STB_GLOBAL | STT_FUNC
             dynsym[off + 5] = 0;          // STV_DEFAULT
             BinaryPrimitives.WriteUInt16LittleEndian(dynsym.AsSpan(off + 6, 2), 1); // st_shndx
             BinaryPrimitives.WriteUInt64LittleEndian(dynsym.AsSpan(off + 8, 8), exportOffsets[name]);
