@@ -136,10 +136,10 @@ public static class ArhOverlayBuilder
         }
 
         // Detecta pacotes do Unburger Switch 1 (dump LayeredFS/romfs com bdat/jp) e recusa com mensagem clara.
-        var sanitizedSource = sourceName.Contains("unburger", StringComparison.OrdinalIgnoreCase);
+        var isUnburgerSource = sourceName.Contains("unburger", StringComparison.OrdinalIgnoreCase);
         var switch1Marker = sourceName.Contains("switch1", StringComparison.OrdinalIgnoreCase)
                             || sourceName.Contains("sw1", StringComparison.OrdinalIgnoreCase);
-        if (sanitizedSource && (switch1Marker || romfsItems.Any(i => i.Item1.StartsWith("bdat/jp/", StringComparison.OrdinalIgnoreCase))))
+        if (isUnburgerSource && (switch1Marker || romfsItems.Any(i => i.Item1.StartsWith("bdat/jp/", StringComparison.OrdinalIgnoreCase))))
         {
             throw new InvalidDataException(
                 "Este pacote é a versão de Switch 1 do Xenoblade 2 Unburger e não é compatível com a Switch 2 Edition 3.0.1. " +
@@ -155,8 +155,8 @@ public static class ArhOverlayBuilder
             if (head.Length >= 8)
             {
                 var entryCount = BinaryPrimitives.ReadUInt32LittleEndian(head.AsSpan(0, 4));
-                var headerSize = BinaryPrimitives.ReadUInt32LittleEndian(head.AsSpan(4, 4));
-                if ((ulong)headerSize == (ulong)primaryLang.Item2.Size && entryCount >= 10 && entryCount < 127)
+                var totalSize = BinaryPrimitives.ReadUInt32LittleEndian(head.AsSpan(4, 4));
+                if ((ulong)totalSize == (ulong)primaryLang.Item2.Size && entryCount >= 10 && entryCount < 127)
                 {
                     throw new InvalidDataException(
                         $"O arquivo {primaryLang.Item1} ({entryCount} tabelas) pertence a uma versão anterior (Switch 1) " +
@@ -185,11 +185,11 @@ public static class ArhOverlayBuilder
             return null;
 
         var inferredLang = InferLanguageFromBdatPaths(cand.Select(c => c.Item1));
-        var packIdRaw = SanitizePackId(sourceName);
+        var packId = SanitizePackId(sourceName);
         var spec = new OverlayBuildSpec
         {
-            PackId = packIdRaw,
-            DisplayName = ModManager.FormatPackName(packIdRaw),
+            PackId = packId,
+            DisplayName = ModManager.FormatPackName(packId),
             Kind = "layeredfs-bdat",
             LanguageId = inferredLang,
             JpNames = inferredLang == 0,
@@ -235,13 +235,13 @@ public static class ArhOverlayBuilder
 
         // Detecta base única (ex: o ZIP foi empacotado com a pasta-pai incluída).
         string? inferredBase = null;
-        var appleMulti = false;
+        var multipleRoots = false;
         foreach (var item in items)
         {
             var slash = item.NormPath.IndexOf('/');
             if (slash <= 0)
             {
-                appleMulti = true;
+                multipleRoots = true;
                 break;
             }
             var segment = item.NormPath[..slash];
@@ -249,12 +249,12 @@ public static class ArhOverlayBuilder
                 inferredBase = segment;
             else if (!inferredBase.Equals(segment, StringComparison.OrdinalIgnoreCase))
             {
-                appleMulti = true;
+                multipleRoots = true;
                 break;
             }
         }
         var prefixPath = "";
-        if (!appleMulti && inferredBase is not null && !RomfsTopDirs.Contains(inferredBase))
+        if (!multipleRoots && inferredBase is not null && !RomfsTopDirs.Contains(inferredBase))
             prefixPath = inferredBase + "/";
 
         foreach (var item in items)
