@@ -156,7 +156,7 @@ public static class ArhOverlayBuilder
             {
                 var entryCount = BinaryPrimitives.ReadUInt32LittleEndian(head.AsSpan(0, 4));
                 var totalSize = BinaryPrimitives.ReadUInt32LittleEndian(head.AsSpan(4, 4));
-                if ((ulong)totalSize == (ulong)primaryLang.Item2.Size && entryCount >= 10 && entryCount < 127)
+                if (totalSize == (ulong)primaryLang.Item2.Size && entryCount >= 10 && entryCount < 127)
                 {
                     throw new InvalidDataException(
                         $"O arquivo {primaryLang.Item1} ({entryCount} tabelas) pertence a uma versão anterior (Switch 1) " +
@@ -449,7 +449,7 @@ public static class ArhOverlayBuilder
                     appendStream.Write(bytes, 0, bytes.Length);
                     cursor += (ulong)bytes.Length;
 
-                    var sizeU32 = checked((uint)(long)bytes.Length);
+                    var sizeU32 = checked((uint)bytes.Length);
                     // Atualiza a entrada no buffer do .arh que será gravado
                     arh.UpdateRawEntry(arhBytes, target.Fid, payloadOffset, sizeU32, 0, 0);
                     written.Add((entry.VirtualPath, target.Fid, payloadOffset, sizeU32));
