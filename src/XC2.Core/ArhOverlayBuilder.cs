@@ -186,7 +186,7 @@ public static class ArhOverlayBuilder
 
         var inferredLang = InferLanguageFromBdatPaths(cand.Select(c => c.Item1));
         var packId = SanitizePackId(sourceName);
-        var spec = new OverlayBuildSpec
+        return new OverlayBuildSpec
         {
             PackId = packId,
             DisplayName = ModManager.FormatPackName(packId),
@@ -195,7 +195,6 @@ public static class ArhOverlayBuilder
             JpNames = inferredLang == 0,
             Entries = cand.Select(c => new OverlayBuildEntry("/" + c.Item1, c.Item2.SourceKey, c.Item2.Size)).ToList(),
         };
-        return spec;
     }
 
     private static List<(string, SourceItem)> ExtractRomfsItems(List<SourceItem> items)
