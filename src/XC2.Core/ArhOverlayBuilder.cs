@@ -416,7 +416,7 @@ public static class ArhOverlayBuilder
 
         try
         {
-            // ---------- Passo 1: escrever bf2.ard.append sequencial ----------
+            // ---------- escrever bf2.ard.append sequencial ----------
             // O append do menu original (quando compatível) entra como prefixo; o primeiro byte do append fica em baseArdSize.
             var written = new List<(string VirtualPath, uint Fid, ulong Offset, uint Size)>(ordered.Count);
             var cursor = baseArdSize;
