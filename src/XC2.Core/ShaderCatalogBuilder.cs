@@ -1,9 +1,6 @@
 using System.Buffers.Binary;
 using System.IO.Compression;
-using System.Security.Cryptography;
 using System.Text;
-using BCnEncoder.Decoder;
-using BCnEncoder.Shared;
 
 namespace XC2.Core;
 
@@ -334,7 +331,7 @@ public static partial class ShaderCatalogBuilder
         int dataLen = (int)BinaryPrimitives.ReadUInt32LittleEndian(ardBuf.AsSpan(12, 4));
         if (dataLen <= 0 || 48 + dataLen > ardBuf.Length)
             return null;
-        return DecompressZlib(ardBuf, 48, dataLen, uncompLen > 0 ? (int)uncompLen : (int)entry.ExpSize);
+        return DecompressZlib(ardBuf, 48, dataLen, uncompLen > 0 ? uncompLen : (int)entry.ExpSize);
     }
 
     private static void ScanRomfsImage(string romfsPath, AddShaderFn add, CancellationToken ct)
