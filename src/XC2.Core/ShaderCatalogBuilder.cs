@@ -42,18 +42,18 @@ public static partial class ShaderCatalogBuilder
 
             if (bufPos + 56 > bufLength)
                 break;
-            uint fmtOffset = BinaryPrimitives.ReadUInt32LittleEndian(buf.Slice(bufPos + 8, 4));
+            uint divTableOffset = BinaryPrimitives.ReadUInt32LittleEndian(buf.Slice(bufPos + 8, 4));
             uint divCount = BinaryPrimitives.ReadUInt32LittleEndian(buf.Slice(bufPos + 12, 4));
             uint divRel = BinaryPrimitives.ReadUInt32LittleEndian(buf.Slice(bufPos + 24, 4));
-            uint ofsSgcLen = BinaryPrimitives.ReadUInt32LittleEndian(buf.Slice(bufPos + 32, 4));
-            uint ofsNvnLen = BinaryPrimitives.ReadUInt32LittleEndian(buf.Slice(bufPos + 36, 4));
-            uint ofsSgcRel = BinaryPrimitives.ReadUInt32LittleEndian(buf.Slice(bufPos + 40, 4));
-            uint ofsNvnRel = BinaryPrimitives.ReadUInt32LittleEndian(buf.Slice(bufPos + 44, 4));
+            uint codeOffset = BinaryPrimitives.ReadUInt32LittleEndian(buf.Slice(bufPos + 32, 4));
+            uint codeLength = BinaryPrimitives.ReadUInt32LittleEndian(buf.Slice(bufPos + 36, 4));
+            uint objOffset = BinaryPrimitives.ReadUInt32LittleEndian(buf.Slice(bufPos + 40, 4));
+            uint objLength = BinaryPrimitives.ReadUInt32LittleEndian(buf.Slice(bufPos + 44, 4));
 
-            if (divCount == 0 || divCount > 20000 || ofsNvnLen == 0 || ofsNvnRel == 0
-                || bufPos + (long)ofsSgcLen + ofsNvnLen > bufLength
-                || bufPos + (long)ofsSgcRel + ofsNvnRel > bufLength
-                || bufPos + (long)fmtOffset + (long)divCount * 8 > bufLength)
+            if (divCount == 0 || divCount > 20000 || codeLength == 0 || objLength == 0
+                || bufPos + (long)codeOffset + codeLength > bufLength
+                || bufPos + (long)objOffset + objLength > bufLength
+                || bufPos + (long)divTableOffset + (long)divCount * 8 > bufLength)
             {
                 searchFrom = bufPos + 4;
                 continue;
@@ -61,7 +61,7 @@ public static partial class ShaderCatalogBuilder
 
             for (int di = 0; di < divCount; di++)
             {
-                uint divOff = BinaryPrimitives.ReadUInt32LittleEndian(buf.Slice(bufPos + (int)fmtOffset + di * 8, 4));
+                uint divOff = BinaryPrimitives.ReadUInt32LittleEndian(buf.Slice(bufPos + (int)divTableOffset + di * 8, 4));
                 long divAbs = (long)bufPos + divRel + divOff;
                 if (divAbs < 0 || divAbs + 64 > bufLength)
                     continue;
@@ -71,13 +71,13 @@ public static partial class ShaderCatalogBuilder
 
                 uint divShaderCount = BinaryPrimitives.ReadUInt32LittleEndian(buf.Slice(divStart + 16, 4));
                 uint divOffsetToArr = BinaryPrimitives.ReadUInt32LittleEndian(buf.Slice(divStart + 20, 4));
-                uint divCodeObjCum = BinaryPrimitives.ReadUInt32LittleEndian(buf.Slice(divStart + 40, 4));
+                uint divObjCum = BinaryPrimitives.ReadUInt32LittleEndian(buf.Slice(divStart + 40, 4));
                 uint divCodeCum = BinaryPrimitives.ReadUInt32LittleEndian(buf.Slice(divStart + 48, 4));
                 if (divShaderCount > 50000 || divStart + (long)divOffsetToArr + (long)divShaderCount * 8 > bufLength)
                     continue;
 
-                long objBase = (long)bufPos + ofsSgcRel + divCodeObjCum;
-                long codeBase = (long)bufPos + ofsSgcLen + divCodeCum;
+                long objBase = (long)bufPos + objOffset + divObjCum;
+                long codeBase = (long)bufPos + codeOffset + divCodeCum;
 
                 for (int si = 0; si < divShaderCount; si++)
                 {
@@ -88,14 +88,14 @@ public static partial class ShaderCatalogBuilder
                     int s = (int)sAbs;
                     uint numStage = BinaryPrimitives.ReadUInt32LittleEndian(buf.Slice(s + 0x1C, 4));
                     uint offsetToStgArr = BinaryPrimitives.ReadUInt32LittleEndian(buf.Slice(s + 0x18, 4));
-                    uint sgcObjSize = BinaryPrimitives.ReadUInt32LittleEndian(buf.Slice(s + 0x6C, 4));
-                    uint nvnSize = BinaryPrimitives.ReadUInt32LittleEndian(buf.Slice(s + 0x68, 4));
+                    uint objSize = BinaryPrimitives.ReadUInt32LittleEndian(buf.Slice(s + 0x6C, 4));
+                    uint codeSize = BinaryPrimitives.ReadUInt32LittleEndian(buf.Slice(s + 0x68, 4));
 
                     long stgArrAbs = sAbs + offsetToStgArr;
                     if (numStage == 0 || numStage > 6 || stgArrAbs < 8 || stgArrAbs + (long)numStage * 20 > bufLength)
                     {
-                        objBase += sgcObjSize;
-                        codeBase += nvnSize;
+                        objBase += objSize;
+                        codeBase += codeSize;
                         continue;
                     }
                     int stgArr = (int)stgArrAbs;
@@ -105,27 +105,27 @@ public static partial class ShaderCatalogBuilder
                     {
                         for (int qi = 0; qi < numStage; qi++)
                         {
-                            int sgcDescAt = stgArr + qi * 20;
-                            uint nvnTail = BinaryPrimitives.ReadUInt32LittleEndian(buf.Slice(sgcDescAt + 4, 4));
-                            uint nvnSafe = BinaryPrimitives.ReadUInt32LittleEndian(buf.Slice(sgcDescAt + 8, 4));
-                            uint sgcObjRel = BinaryPrimitives.ReadUInt32LittleEndian(buf.Slice(sgcDescAt + 12, 4));
+                            int stageDescAt = stgArr + qi * 20;
+                            uint codeRel = BinaryPrimitives.ReadUInt32LittleEndian(buf.Slice(stageDescAt + 4, 4));
+                            uint stageCodeSize = BinaryPrimitives.ReadUInt32LittleEndian(buf.Slice(stageDescAt + 8, 4));
+                            uint objRel = BinaryPrimitives.ReadUInt32LittleEndian(buf.Slice(stageDescAt + 12, 4));
 
-                            long nvnAt = objBase + sgcObjRel;
-                            long sgcAt = codeBase + nvnTail;
-                            if (nvnAt < 0 || sgcAt < 0 || nvnAt + 104 > bufLength || sgcAt + nvnSafe > bufLength)
+                            long nvnAt = objBase + objRel;
+                            long codeAt = codeBase + codeRel;
+                            if (nvnAt < 0 || codeAt < 0 || nvnAt + 104 > bufLength || codeAt + stageCodeSize > bufLength)
                                 continue;
 
                             int nvnAbs = (int)nvnAt;
-                            int sgcAbs = (int)sgcAt;
+                            int codeAbs = (int)codeAt;
 
                             uint nvnMagic = BinaryPrimitives.ReadUInt32LittleEndian(buf.Slice(nvnAbs, 4));
                             if (nvnMagic != NvnCtrlMagic)
                                 continue;
 
-                            uint nvnSgcOfs = BinaryPrimitives.ReadUInt32LittleEndian(buf.Slice(nvnAbs + 0x34, 4));
+                            uint nvnCodeOffset = BinaryPrimitives.ReadUInt32LittleEndian(buf.Slice(nvnAbs + 0x34, 4));
                             uint nvnWord = BinaryPrimitives.ReadUInt32LittleEndian(buf.Slice(nvnAbs + 0x54, 4));
                             uint stageIdx = (nvnWord >> 16) & 0xFF;
-                            if (stageIdx >= 6 || nvnSgcOfs >= nvnSafe)
+                            if (stageIdx >= 6 || nvnCodeOffset >= stageCodeSize)
                                 continue;
 
                             byte earlyZ = 0;
@@ -152,20 +152,20 @@ public static partial class ShaderCatalogBuilder
                                     break;
                             }
 
-                            int codeLen = (int)(nvnSafe - nvnSgcOfs);
+                            int codeLen = (int)(stageCodeSize - nvnCodeOffset);
                             if (codeLen < 128 || codeLen > 65536)
                                 continue;
 
-                            add((byte)stageIdx, earlyZ, lx, ly, lz, shm, buf.Slice(sgcAbs + (int)nvnSgcOfs, codeLen));
+                            add((byte)stageIdx, earlyZ, lx, ly, lz, shm, buf.Slice(codeAbs + (int)nvnCodeOffset, codeLen));
                         }
                     }
 
-                    objBase += sgcObjSize;
-                    codeBase += nvnSize;
+                    objBase += objSize;
+                    codeBase += codeSize;
                 }
             }
 
-            searchFrom = (int)Math.Min(bufLength, bufPos + (long)ofsSgcLen + ofsNvnLen);
+            searchFrom = (int)Math.Min(bufLength, bufPos + (long)codeOffset + codeLength);
         }
     }
 
