@@ -215,26 +215,26 @@ public static partial class ShaderCatalogBuilder
         if (rawArh.Length < 40 || rawArh[0] != (byte)'a' || rawArh[1] != (byte)'r' || rawArh[2] != (byte)'h' || rawArh[3] != (byte)'1')
             return entries;
 
-        int nc = (int)BinaryPrimitives.ReadUInt32LittleEndian(rawArh.AsSpan(8, 4));
-        int ol = (int)BinaryPrimitives.ReadUInt32LittleEndian(rawArh.AsSpan(12, 4));
-        int of2 = (int)BinaryPrimitives.ReadUInt32LittleEndian(rawArh.AsSpan(16, 4));
-        int nl = (int)BinaryPrimitives.ReadUInt32LittleEndian(rawArh.AsSpan(20, 4));
-        int nf = (int)BinaryPrimitives.ReadUInt32LittleEndian(rawArh.AsSpan(24, 4));
-        int fl = (int)BinaryPrimitives.ReadUInt32LittleEndian(rawArh.AsSpan(28, 4));
-        uint hs = BinaryPrimitives.ReadUInt32LittleEndian(rawArh.AsSpan(32, 4));
-        uint ks = BinaryPrimitives.ReadUInt32LittleEndian(rawArh.AsSpan(36, 4)) ^ 0xF3F35353;
+        int nodeCount = (int)BinaryPrimitives.ReadUInt32LittleEndian(rawArh.AsSpan(8, 4));
+        int namesOffset = (int)BinaryPrimitives.ReadUInt32LittleEndian(rawArh.AsSpan(12, 4));
+        int namesLength = (int)BinaryPrimitives.ReadUInt32LittleEndian(rawArh.AsSpan(16, 4));
+        int overlayOffset = (int)BinaryPrimitives.ReadUInt32LittleEndian(rawArh.AsSpan(20, 4));
+        int overlayLength = (int)BinaryPrimitives.ReadUInt32LittleEndian(rawArh.AsSpan(24, 4));
+        int fileTableOffset = (int)BinaryPrimitives.ReadUInt32LittleEndian(rawArh.AsSpan(28, 4));
+        uint fileCount = BinaryPrimitives.ReadUInt32LittleEndian(rawArh.AsSpan(32, 4));
+        uint key = BinaryPrimitives.ReadUInt32LittleEndian(rawArh.AsSpan(36, 4)) ^ 0xF3F35353;
         Span<byte> keyBytes = stackalloc byte[4];
-        BinaryPrimitives.WriteUInt32LittleEndian(keyBytes, ks);
+        BinaryPrimitives.WriteUInt32LittleEndian(keyBytes, key);
 
-        byte[] names = DecodeXor(rawArh, ol, of2, keyBytes);
-        byte[] overlay = DecodeXor(rawArh, nl, nf, keyBytes);
+        byte[] names = DecodeXor(rawArh, namesOffset, namesLength, keyBytes);
+        byte[] overlay = DecodeXor(rawArh, overlayOffset, overlayLength, keyBytes);
         byte[] buf = new byte[0x800];
 
-        for (int i = 0; i < nc; i++)
+        for (int i = 0; i < nodeCount; i++)
         {
             int first = BinaryPrimitives.ReadInt32LittleEndian(overlay.AsSpan(i * 8, 4));
             int next = BinaryPrimitives.ReadInt32LittleEndian(overlay.AsSpan(i * 8 + 4, 4));
-            if (first >= 0 || next < 0 || next >= nc)
+            if (first >= 0 || next < 0 || next >= nodeCount)
                 continue;
 
             int length = 0;
@@ -246,7 +246,7 @@ public static partial class ShaderCatalogBuilder
                 int ptrOffs = BinaryPrimitives.ReadInt32LittleEndian(overlay.AsSpan(ptr * 8 + 4, 4));
                 if (ptrOffs < 0)
                     break;
-                if (ptrOffs >= nc)
+                if (ptrOffs >= nodeCount)
                 {
                     valid = false;
                     break;
@@ -274,17 +274,17 @@ public static partial class ShaderCatalogBuilder
                 continue;
 
             uint fileIdx = BinaryPrimitives.ReadUInt32LittleEndian(names.AsSpan(nullIdx + 1, 4));
-            if (fileIdx >= hs)
+            if (fileIdx >= fileCount)
                 continue;
 
-            int indLen = nullIdx - start;
-            byte[] pathBytes = new byte[length + indLen];
+            int suffixLen = nullIdx - start;
+            byte[] pathBytes = new byte[length + suffixLen];
             for (int k = 0; k < length; k++)
                 pathBytes[k] = buf[length - 1 - k];
-            Buffer.BlockCopy(names, start, pathBytes, length, indLen);
+            Buffer.BlockCopy(names, start, pathBytes, length, suffixLen);
             string path = Encoding.ASCII.GetString(pathBytes);
 
-            int dirOffset = fl + (int)fileIdx * 24;
+            int dirOffset = fileTableOffset + (int)fileIdx * 24;
             if (dirOffset + 24 > rawArh.Length)
                 continue;
             ulong offset = BinaryPrimitives.ReadUInt64LittleEndian(rawArh.AsSpan(dirOffset, 8));
