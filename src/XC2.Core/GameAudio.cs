@@ -152,7 +152,7 @@ public sealed class GameAudio
     }
 
     private static string SanitizeKey(string key) =>
-        new string(Enumerable.ToArray(key.Where(c => char.IsLetterOrDigit(c) || c == '_'))).ToLowerInvariant();
+        new string(key.Where(c => char.IsLetterOrDigit(c) || c == '_').ToArray()).ToLowerInvariant();
 
     private static void WriteAtomic(string path, byte[] data)
     {
