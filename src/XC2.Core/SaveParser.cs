@@ -116,7 +116,7 @@ public static class SaveParser
         var activeBlade = (ushort)0;
         var engaged = new List<string>();
 
-        for (var i = 0; i < OffMoney; i++)
+        for (var i = 0; i < 16; i++)
         {
             var off = OffDrivers + i * DriverSize;
             if (off + DriverSize > data.Length)
