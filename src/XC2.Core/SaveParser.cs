@@ -100,10 +100,10 @@ public static class SaveParser
         var names = PresenceNames.Current;
         var gold = BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(OffMoney, 4));
         var mapJump = BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(OffMapJump, 4));
-        var readVal = BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(OffPlayTime, 4));
-        var hours = (int)(readVal >> 12);
-        var minutes = (int)((readVal >> 6) & 63);
-        var seconds = (int)(readVal & 63);
+        var playTime = BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(OffPlayTime, 4));
+        var hours = (int)(playTime >> 12);
+        var minutes = (int)((playTime >> 6) & 63);
+        var seconds = (int)(playTime & 63);
         var hikari = data[OffHikari] != 0;
 
         var leaderId = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(OffPartyLeader, 2));
