@@ -25,10 +25,10 @@ public sealed class SaveManager
     {
         var bf2 = Path.Combine(activeSaveDir, "bf2savefile.sav");
         var ira = Path.Combine(activeSaveDir, "irasavefile.sav");
-        ParsedSaveInfo? p1 = File.Exists(bf2) ? SaveParser.ParseFile(bf2, portuguese: true, jpNames: jpNames) : null;
-        ParsedSaveInfo? p2 = File.Exists(ira) ? SaveParser.ParseFile(ira, portuguese: true, jpNames: jpNames) : null;
+        ParsedSaveInfo? activeMain = File.Exists(bf2) ? SaveParser.ParseFile(bf2, portuguese: true, jpNames: jpNames) : null;
+        ParsedSaveInfo? activeTorna = File.Exists(ira) ? SaveParser.ParseFile(ira, portuguese: true, jpNames: jpNames) : null;
 
-        var hashActive = p1?.Sha256 ?? "";
+        var hashActive = activeMain?.Sha256 ?? "";
 
         var snaps = new List<SaveSnapshotEntry>();
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -86,7 +86,7 @@ public sealed class SaveManager
         }
 
         return new SaveOverview(
-            p1, p2,
+            activeMain, activeTorna,
             File.Exists(Path.Combine(activeSaveDir, "bf2option.sav")),
             File.Exists(Path.Combine(activeSaveDir, "iraoption.sav")),
             activeSaveDir, backupsDir,
