@@ -97,7 +97,7 @@ public static class GameInstall
         bool patchPresent = File.Exists(controlNacp) ||
                             File.Exists(Path.Combine(dataDir, "control.nacp"));
         bool iniPresent = File.Exists(ini);
-        bool logicEnginePresent = File.Exists(Path.Combine(dataDir, "exefs", "main"));
+        bool exefsPresent = File.Exists(Path.Combine(dataDir, "exefs", "main"));
 
         var hintsPath = Path.Combine(installDir, "xenoblade2.hints");
         int hintCount = 0;
@@ -154,10 +154,10 @@ public static class GameInstall
             {
                 var info = new FileInfo(f);
                 var filename = info.Name;
-                var romfsNumber = Path.GetFileNameWithoutExtension(filename);
+                var titleId = Path.GetFileNameWithoutExtension(filename);
                 if (!KnownAddons.TryGetValue(filename, out var friendly))
-                    friendly = (FriendlyName: "Addon " + romfsNumber, Category: "DLC");
-                addons.Add(new DlcAddonInfo(filename, romfsNumber, friendly.FriendlyName, friendly.Category, info.Length, Present: true));
+                    friendly = (FriendlyName: "Addon " + titleId, Category: "DLC");
+                addons.Add(new DlcAddonInfo(filename, titleId, friendly.FriendlyName, friendly.Category, info.Length, Present: true));
             }
         }
 
@@ -188,7 +188,7 @@ public static class GameInstall
             exePresent && codePresent && romfsPresent,
             DiscoverInstallDirs(projectRoot),
             dlssVersion,
-            hintCount, hintFresh, logicEnginePresent);
+            hintCount, hintFresh, exefsPresent);
     }
 
     public static string QuickSha256(string path)
