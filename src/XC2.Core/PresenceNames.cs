@@ -78,9 +78,9 @@ public sealed class PresenceNames
         if (bladeId == 0) return "";
         if (bladeId == 1113) return "MOMO"; // in-game ID: 1113 = MOMO, 1114 = MOMO (i)
         if (bladeId == 1114) return "MOMO (i)";
-        var q = Get('B', bladeId, pt, jpNames);
-        if (q is not null)
-            return q;
+        var name = Get('B', bladeId, pt, jpNames);
+        if (name is not null)
+            return name;
         return bladeId < 1200 ? $"Blade #{bladeId}" : (pt ? "Blade Comum" : "Common Blade");
     }
 }
