@@ -111,7 +111,7 @@ public static class UnburgerDownloader
 
             if (dlResp.StatusCode is HttpStatusCode.Forbidden or HttpStatusCode.TooManyRequests)
                 throw new InvalidOperationException(
-                    $"Limite de download do GitHub atingido. Baixe o Switch2 .zip pelo navegador e arraste para a aba Mods.");
+                    "Limite de download do GitHub atingido. Baixe o Switch2 .zip pelo navegador e arraste para a aba Mods.");
 
             dlResp.EnsureSuccessStatusCode();
 
