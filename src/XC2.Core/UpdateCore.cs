@@ -1,8 +1,3 @@
-using System.IO.Compression;
-using System.Net.Http.Headers;
-using System.Security.Cryptography;
-using System.Text.Json;
-
 namespace XC2.Core;
 
 /// <summary>업데이트 확인 결과.</summary>
