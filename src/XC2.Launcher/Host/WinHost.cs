@@ -102,7 +102,7 @@ public sealed partial class WinHost
         // and the extended DWM frame keeps the native shadow; corners are rounded by DWM.
         var m = new MARGINS { cyBottomHeight = 1 };
         DwmExtendFrameIntoClientArea(hwnd, ref m);
-        int round = 1; DwmSetWindowAttribute(hwnd, 20 /*DWMWA_USE_IMMERSIVE_DARK_MODE*/, ref round, 4);
+        int darkMode = 1; DwmSetWindowAttribute(hwnd, 20 /*DWMWA_USE_IMMERSIVE_DARK_MODE*/, ref darkMode, 4);
         int corners = 2; /* DWMWCP_ROUND */ DwmSetWindowAttribute(hwnd, 33 /*DWMWA_WINDOW_CORNER_PREFERENCE*/, ref corners, 4);
 
         SetWindowPos(hwnd, 0, 0, 0, 0, 0, 0x27); // SWP_FRAMECHANGED | NOMOVE|NOSIZE|NOZORDER
