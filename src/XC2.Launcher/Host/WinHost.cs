@@ -304,9 +304,9 @@ public sealed partial class WinHost
 
     private sealed class WinSyncContext : SynchronizationContext
     {
-        WinHost fw;
-        public WinSyncContext(WinHost host) => fw = host;
-        public override void Post(SendOrPostCallback d, object? state) => fw.Invoke(() => d(state));
+        WinHost host;
+        public WinSyncContext(WinHost host) => this.host = host;
+        public override void Post(SendOrPostCallback d, object? state) => host.Invoke(() => d(state));
     }
 
     private nint WindowProc(nint h, uint msg, nint wp, nint lp)
