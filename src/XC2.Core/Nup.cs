@@ -1,7 +1,3 @@
-using System.Buffers.Binary;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Text.Json;
 namespace XC2.Core;
 
 public sealed record NupControlInfo(

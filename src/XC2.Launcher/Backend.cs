@@ -1,11 +1,11 @@
 using System.IO;
 using System.Text.Json;
 using XC2.Core;
-
-namespace XC2.Launcher;
 using System.Diagnostics;
 using System.Text.Json.Nodes;
 using XC2.Launcher.Host;
+
+namespace XC2.Launcher;
 
 // The launcher's C# side: serves window commands and game state to the WebView2 UI, drives game
 // launches, setup/install, DLSS, shader cache builds, saves, mods, Steam and updates.

@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Reflection;
 using XC2.Core;
 

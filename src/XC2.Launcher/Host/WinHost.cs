@@ -1,7 +1,6 @@
 using Microsoft.Web.WebView2.Core;
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
-using System.Text.Json;
 using XC2.Core;
 
 namespace XC2.Launcher.Host;
