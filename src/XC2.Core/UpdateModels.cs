@@ -1,24 +1,24 @@
 namespace XC2.Core;
 
-/// <summary>업데이트 확인 결과.</summary>
+/// <summary>Outcome of an update check.</summary>
 public sealed record UpdateCheckResult(
-    string CurrentVersion,          // 현재 버전
-    string LatestVersion,           // 최신 릴리스의 버전 문자열
-    string LatestTag,               // 매칭된 릴리스 태그
+    string CurrentVersion,          // the running version
+    string LatestVersion,           // version string of the latest release
+    string LatestTag,               // the matched release tag
     bool HasUpdate,
     string ReleaseName,
     string ReleaseNotes,            // Markdown
-    string ReleaseUrl,              // 릴리스 페이지 URL
+    string ReleaseUrl,              // release page URL
     string PublishedAt,
-    string AssetName,               // ZIP 에셋 이름
-    string AssetUrl,                // ZIP 에셋 다운로드 URL
+    string AssetName,               // ZIP asset name
+    string AssetUrl,                // ZIP asset download URL
     long AssetSizeBytes,
-    string ChecksumsUrl,            // 체크섬 파일 URL
+    string ChecksumsUrl,            // checksums file URL
     DateTime CheckedAt,
     string? Error = null,
-    string? ChecksumAssetName = null); // 체크섬 에셋 이름
+    string? ChecksumAssetName = null); // checksums asset name
 
-/// <summary>업데이트 진행률 이벤트.</summary>
+/// <summary>Progress of an update download and apply.</summary>
 public sealed record UpdateProgress(
     string Stage,
     double Percent,
@@ -26,7 +26,7 @@ public sealed record UpdateProgress(
     bool IsDone = false,
     bool IsError = false);
 
-/// <summary>업데이트 적용 결과.</summary>
+/// <summary>Outcome of an applied update.</summary>
 public sealed record UpdateApplyResult(
     bool Success,
     string TargetTag,
