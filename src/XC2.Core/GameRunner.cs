@@ -174,9 +174,9 @@ public sealed class GameRunner
             ini.Set("Graphics", "upscale_mip_bias", "auto");
         }
 
-        int initialFps = preset.TargetFps > 0 ? preset.TargetFps : 60;
-        ini.Set("Performance", "fps_limit", initialFps.ToString());
-        ini.Set("Debug", "vi_refresh", (initialFps > 60 ? initialFps : 60).ToString());
+        int targetFps = preset.TargetFps > 0 ? preset.TargetFps : 60;
+        ini.Set("Performance", "fps_limit", targetFps.ToString());
+        ini.Set("Debug", "vi_refresh", (targetFps > 60 ? targetFps : 60).ToString());
     }
 
     /// <summary>Persist preset defaults so the game picks them up without launching the launcher.</summary>
