@@ -145,7 +145,7 @@ public sealed partial class WinHost
             // The title bar (min/max/close) is HTML: let WebView2 honour the page's `app-region` CSS.
             settings.IsNonClientRegionSupportEnabled = true;
 
-            web.AddWebResourceRequestedFilter("https://app.xc2/*", CoreWebView2WebResourceContext.All);
+            web.AddWebResourceRequestedFilter(Origin + "*", CoreWebView2WebResourceContext.All);
             web.WebResourceRequested += OnWebResourceRequested;
             web.WebMessageReceived += OnWebMessageReceived;
             web.NewWindowRequested += (_, e) => { e.Handled = true; OpenExternalUrl(e.Uri); };
