@@ -249,7 +249,6 @@ public sealed class GameRunner
 
         var startedAt = DateTime.UtcNow;
         var proc = Process.Start(psi) ?? throw new InvalidOperationException("Não foi possível iniciar xenoblade2.exe.");
-        proc.EnableRaisingEvents = true;
         lock (gate)
             activeProc = proc;
 
@@ -268,6 +267,7 @@ public sealed class GameRunner
             }
             Exited?.Invoke(code, elapsed);
         };
+        proc.EnableRaisingEvents = true;
 
         return proc.Id;
     }

@@ -81,7 +81,7 @@ public sealed class IniSettings
 
     public void Set(string section, string key, string value)
     {
-        for (int i = 0; i < lines.Count; i++)
+        for (int i = lines.Count - 1; i >= 0; i--)
         {
             var ln = lines[i];
             if (ln.Key != null && string.Equals(ln.Section, section, StringComparison.OrdinalIgnoreCase)

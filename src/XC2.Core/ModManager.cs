@@ -189,10 +189,13 @@ public sealed class ModManager
             var destDir = Path.Combine(install.LocalizationDir, packId);
             var romfsDest = Path.Combine(destDir, "romfs");
             var srcRomfs = FindRomfsRoot(sourcePath);
-            if (Directory.Exists(destDir)) Directory.Delete(destDir, true);
-            Directory.CreateDirectory(romfsDest);
-            CopyDirectorySafe(srcRomfs, romfsDest);
-            CopyPackManifest(srcRomfs, destDir);
+            if (!Path.TrimEndingDirectorySeparator(Path.GetFullPath(sourcePath)).Equals(Path.GetFullPath(destDir), StringComparison.OrdinalIgnoreCase))
+            {
+                if (Directory.Exists(destDir)) Directory.Delete(destDir, true);
+                Directory.CreateDirectory(romfsDest);
+                CopyDirectorySafe(srcRomfs, romfsDest);
+                CopyPackManifest(srcRomfs, destDir);
+            }
 
             var packManifest = ReadPackManifest(destDir);
             var (files, bytes) = MeasureDir(destDir);

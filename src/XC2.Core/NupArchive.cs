@@ -62,10 +62,12 @@ public sealed class NupArchive : IDisposable
         private readonly IsErrorFn fnIsError;
 
         public string LibraryPath { get; }
+        public nint Handle { get; }
 
         private ZstdNative(nint handle, string path)
         {
             LibraryPath = path;
+            Handle = handle;
             fnDecompress = Marshal.GetDelegateForFunctionPointer<DecompressFn>(NativeLibrary.GetExport(handle, "ZSTD_decompress"));
             fnCreateDStream = Marshal.GetDelegateForFunctionPointer<CreateDStreamFn>(NativeLibrary.GetExport(handle, "ZSTD_createDStream"));
             fnFreeDStream = Marshal.GetDelegateForFunctionPointer<FreeDStreamFn>(NativeLibrary.GetExport(handle, "ZSTD_freeDStream"));
@@ -1117,6 +1119,10 @@ public sealed class NupArchive : IDisposable
         {
             zstd.FreeDStream(dstream);
             dstream = nint.Zero;
+        }
+        if (zstd != null)
+        {
+            NativeLibrary.Free(zstd.Handle);
         }
 
         stream.Dispose();

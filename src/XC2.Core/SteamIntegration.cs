@@ -101,9 +101,12 @@ public static class SteamIntegration
 
     private static string FindSteamRoot()
     {
-        if (OperatingSystem.IsWindows()
-            && Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam")?.GetValue("SteamPath") is string { Length: > 0 } path)
-            return Path.GetFullPath(path);
+        if (OperatingSystem.IsWindows())
+        {
+            using var key = Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam");
+            if (key?.GetValue("SteamPath") is string { Length: > 0 } path)
+                return Path.GetFullPath(path);
+        }
         return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Steam");
     }
 

@@ -20,6 +20,8 @@ public class ModTests
         var ini = IniSettings.Load(install.IniPath);
         Assert.Equal(("pt-br", "17"), (ini.Get("Display", "resource_pack"), ini.Get("Display", "language")));
         Assert.True(mods.Inspect().Packs.Single().IsActive);
+        mods.InstallDroppedPack(Path.Combine(install.LocalizationDir, "pt-br"));
+        Assert.Equal(new byte[] { 3, 4, 5 }, File.ReadAllBytes(Path.Combine(install.LocalizationDir, "pt-br", "romfs", "bf2.ard.append")));
 
         var custom = mods.InstallDroppedPack(Crafted.Zip(Path.Combine(TestEnvironment.NewDir("zip"), "custom.zip"),
             ("manifest.json", "{\"display_name\":\"Tradução X\",\"language\":5}"u8.ToArray()), ("romfs/bf2.arh", [1])));

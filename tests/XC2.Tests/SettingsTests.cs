@@ -28,6 +28,11 @@ public class SettingsTests
         Assert.Equal("fsr3_quality", map["Graphics.upscale"]);
         Assert.Equal("80", map["Audio.volume"]);
         Assert.Equal("x", IniSettings.Load(path).Get("Graphics", "missing", "x"));
+
+        File.WriteAllText(path, "[Display]\nlanguage=1\nlanguage=2\n");
+        ini = IniSettings.Load(path);
+        ini.Set("Display", "language", "17");
+        Assert.Equal("17", ini.Get("Display", "language"));
     }
 
     [Fact]
