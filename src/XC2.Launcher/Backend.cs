@@ -157,7 +157,7 @@ public sealed class Backend
             try
             {
                 var syncResult = SyncBundledRuntime(install.InstallDir);
-                if ((runtimeSync = syncResult.removed) > 0)
+                if ((runtimeSync = syncResult.copied) > 0)
                     install = GameInstall.Inspect(install.InstallDir, projectRoot, computeHashes: false);
             }
             catch (Exception ex) { LauncherLog.Write($"runtime-sync startup warning: {ex.Message}"); }
@@ -165,10 +165,12 @@ public sealed class Backend
 
         PushFullState();
         // Verify hashes in the background once the shell is already painted.
+        var shown = install;
         Task.Run(() =>
         {
-            install = GameInstall.Inspect(install.InstallDir, projectRoot, computeHashes: true);
-            PushState("install", install);
+            var verified = GameInstall.Inspect(shown.InstallDir, projectRoot, computeHashes: true);
+            if (Interlocked.CompareExchange(ref install, verified, shown) == shown)
+                PushState("install", verified);
         });
 
         if (!string.IsNullOrWhiteSpace(justUpdatedVersion))
@@ -488,7 +490,7 @@ public sealed class Backend
         try
         {
             var syncResult = SyncBundledRuntime(install.InstallDir);
-            if (syncResult.removed > 0)
+            if (syncResult.copied > 0)
                 install = GameInstall.Inspect(install.InstallDir, projectRoot, computeHashes: false);
         }
         catch (Exception ex)
@@ -1042,7 +1044,7 @@ public sealed class Backend
             throw new InvalidOperationException("Feche o jogo antes de iniciar a instalação.");
         if (string.IsNullOrWhiteSpace(nupPath)) throw new ArgumentException("Selecione um arquivo .nup antes de iniciar.");
         var resolvedTarget = string.IsNullOrWhiteSpace(targetDir) ? Path.Combine(projectRoot, "games") : targetDir;
-        setupRunning = true;
+        if (Interlocked.Exchange(ref setupRunning, true)) throw new InvalidOperationException("A instalação inicial já está em andamento.");
         setupCts?.Dispose();
         setupCts = new CancellationTokenSource();
         var ct = setupCts.Token;
@@ -1141,7 +1143,7 @@ public sealed class Backend
             throw new InvalidOperationException("Feche o jogo antes de recompilar o código nativo (AOT).");
         if (!install.HasExefsForAot)
             throw new InvalidOperationException("Pasta exefs/main não encontrada nesta instalação.");
-        setupRunning = true;
+        if (Interlocked.Exchange(ref setupRunning, true)) throw new InvalidOperationException("Uma operação de instalação ou recompilação já está em andamento.");
         setupCts?.Dispose();
         setupCts = new CancellationTokenSource();
         var ct = setupCts.Token;
@@ -1248,7 +1250,7 @@ public sealed class Backend
     {
         if (updateApplying) throw new InvalidOperationException("Uma atualização já está em andamento.");
         if (playing || GameRunner.IsGameRunning()) throw new InvalidOperationException("Feche o jogo antes de aplicar a atualização.");
-        if (setupRunning || dlssRunning || shaderRunning)
+        if (setupRunning || dlssRunning || shaderRunning || unburgerRunning)
             throw new InvalidOperationException("Aguarde a operação em andamento terminar antes de atualizar.");
         var release = lastUpdateCheck;
         if (release is null || !release.HasUpdate)
